@@ -1,0 +1,9 @@
+namespace Galmeria.Phoenix.BusinessLogic.RealEarMeasurementManager
+{
+    public enum RealEarMeasurementDefaultSetting
+    {
+        Speech,
+        Noise,
+        AutoFit
+    }
+}
