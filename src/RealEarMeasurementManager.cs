@@ -342,9 +342,7 @@ namespace Galmeria.Phoenix.BusinessLogic.RealEarMeasurementManager
                     //ignore if it was not connected
                     if (connectionState.ConnectionStatus == InstrumentConnectionStatus.NotConnected)
                     {
-                        // Leaves the method on the first side that is not connected, so the sides
-                        // after it are not checked.
-                        return;
+                        continue;
                     }
 
                     if (string.IsNullOrEmpty(connectionState.CommunicationPort))

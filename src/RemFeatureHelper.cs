@@ -134,9 +134,9 @@ namespace Galmeria.Phoenix.BusinessLogic.RealEarMeasurementManager
                     continue;
                 }
 
-                // With ProgramSlot.None any slot is accepted; otherwise only trimmers in the
+                // With ProgramSlot.All any slot is accepted; otherwise only trimmers in the
                 // requested slot are set.
-                if(trimmer.Locator.ProgramSlot != programSlot && programSlot != ProgramSlot.None)
+                if(trimmer.Locator.ProgramSlot != programSlot && programSlot != ProgramSlot.All)
                 {
                     this.Log().Error(string.Format(CultureInfo.InvariantCulture, "Trimmer {0}.{1} has null program slot", trimmer.Locator.Unit, trimmer.Locator.Name));
                     continue;

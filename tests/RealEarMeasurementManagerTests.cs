@@ -38,6 +38,28 @@ namespace Galmeria.Phoenix.BusinessLogic.RealEarMeasurementManager.Tests
             Assert.Equal("RemDeactivated Session1 True", this.eventBroker.Notifications.Last());
         }
 
+        [Fact]
+        public void AllSetsTheFirstSupportedDefaultInEveryUserProgram()
+        {
+            this.manager.SetDefaultRemSettings("Session1", ProgramSlot.All, RealEarMeasurementDefaultSetting.Noise);
+
+            Assert.All(this.storage.GetSessionForRead("Session1").HISystemConfiguration.Trimmers.Where(t => t.Locator.Unit == "NoiseReduction"), t => Assert.Equal("Strong", t.Value));
+        }
+
+        [Fact]
+        public void RestoreLooksAtEveryConnectedSidePastOneThatIsNotConnected()
+        {
+            Demo.AddSession(this.container, "Session2", "B");
+            this.container.GetExportedValue<IMediumConnectionStorage>().TryFindMediumConnectionForWrite("Session2", out var transaction);
+            transaction.Session.ConnectionState.Left.ConnectionStatus = InstrumentConnectionStatus.NotConnected;
+            transaction.Commit();
+
+            this.manager.RestoreSessionData("Session1", "Session2");
+
+            this.container.GetExportedValue<IMediumConnectionStorage>().TryFindMediumConnectionForRead("Session2", out var connection);
+            Assert.Equal(InstrumentConnectionStatus.NotConnected, connection.ConnectionState.Right.ConnectionStatus);
+        }
+
         private string Value(string sessionId, StrictSide side, ProgramSlot? program, string unit)
         {
             return this.storage.GetSessionForRead(sessionId).HISystemConfiguration.Trimmers
