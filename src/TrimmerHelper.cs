@@ -44,9 +44,7 @@ namespace Galmeria.Phoenix.BusinessLogic.RealEarMeasurementManager
             // SystemPart=HearingInstrument\Side=*\ProgramSlot=*\Unit=U\Name=N; the side and
             // program parts are empty strings when they do not apply, so the format stays valid
             // for every scope.
-            var trimmerQuery = string.Format(CultureInfo.InvariantCulture, @"SystemPart={0}{1}{2}\Unit={3}\Name={4}", remTrimmer.SystemPartScope, sideInfo, programInfo, remTrimmer.TrimmerUnit, remTrimmer.TrimmerName);
-
-            return trimmerQuery;
+            return string.Format(CultureInfo.InvariantCulture, @"SystemPart={0}{1}{2}\Unit={3}\Name={4}", remTrimmer.SystemPartScope, sideInfo, programInfo, remTrimmer.TrimmerUnit, remTrimmer.TrimmerName);
         }
 
         private static string AddSideInfoToQuery(RemTrimmer remTrimmer)
