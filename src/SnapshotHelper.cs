@@ -71,14 +71,14 @@ namespace Galmeria.Phoenix.BusinessLogic.RealEarMeasurementManager
 
             List<GenericDataValue> list = (sessionData.TemporaryData.BinauralValues?.ToList()) ?? new List<GenericDataValue>();
             // All snapshots share one entry, keyed by the name of the snapshot type.
-            GenericDataValue v = list.FirstOrDefault(x => x.Name == this.remSnapshotTypeName);
-            if (v == null)
+            GenericDataValue snapshotEntry = list.FirstOrDefault(x => x.Name == this.remSnapshotTypeName);
+            if (snapshotEntry == null)
             {
-                v = new GenericDataValue { Name = this.remSnapshotTypeName };
-                list.Add(v);
+                snapshotEntry = new GenericDataValue { Name = this.remSnapshotTypeName };
+                list.Add(snapshotEntry);
             }
             // Data of any other type under this name is replaced by a new, empty container.
-            GenericRemData data = v.Data as GenericRemData ?? new GenericRemData();
+            GenericRemData data = snapshotEntry.Data as GenericRemData ?? new GenericRemData();
             if (data.RemBinauralData != null)
             {
                 // Arrays cannot grow, so each save copies the old array into one slot larger and
@@ -92,7 +92,7 @@ namespace Galmeria.Phoenix.BusinessLogic.RealEarMeasurementManager
             {
                 data.RemBinauralData = new[] { dataToStore };
             }
-            v.Data = data;
+            snapshotEntry.Data = data;
             sessionData.TemporaryData.BinauralValues = list.ToArray();
         }
 
@@ -206,33 +206,33 @@ namespace Galmeria.Phoenix.BusinessLogic.RealEarMeasurementManager
         public void DeleteSnapshotOfRemTrimmersStoredInTemporarySessionData(SessionData sessionData)
         {
             List<GenericDataValue> list = (sessionData.TemporaryData?.BinauralValues?.ToList());
-            GenericDataValue v = list?.FirstOrDefault(x => x.Name == this.remSnapshotTypeName);
-            if (v == null)
+            GenericDataValue snapshotEntry = list?.FirstOrDefault(x => x.Name == this.remSnapshotTypeName);
+            if (snapshotEntry == null)
             {
                 this.Log().Warn("REMManager.DeleteSnapshot: RemData doesn't exist in TemporaryData.BinauralValues");
                 return;
             }
-            GenericRemData data = v.Data as GenericRemData;
-            RealEarMeasurementBinauralData[] list2 = data?.RemBinauralData;
-            if (list2 == null || list2.Length < 1)
+            GenericRemData data = snapshotEntry.Data as GenericRemData;
+            RealEarMeasurementBinauralData[] snapshots = data?.RemBinauralData;
+            if (snapshots == null || snapshots.Length < 1)
             {
                 this.Log().Warn("REMManager.DeleteSnapshot: Snapshot doesn't exist in Rem temporary data");
                 return;
             }
             // Deletion drops the last snapshot only, so save and delete act as a stack. Example:
             // three stored snapshots become two, and the first one stays in place.
-            RealEarMeasurementBinauralData[] newList = new RealEarMeasurementBinauralData[list2.Length - 1];
-            Array.Copy(list2, newList, list2.Length - 1);
+            RealEarMeasurementBinauralData[] remainingSnapshots = new RealEarMeasurementBinauralData[snapshots.Length - 1];
+            Array.Copy(snapshots, remainingSnapshots, snapshots.Length - 1);
             // When the last remaining snapshot is removed, the whole named entry is taken out of
             // BinauralValues, so later lookups return null and log the missing-entry warning.
-            if (newList.Length != 0)
+            if (remainingSnapshots.Length != 0)
             {
-                data.RemBinauralData = newList;
-                v.Data = (IGenericDataObject)data;
+                data.RemBinauralData = remainingSnapshots;
+                snapshotEntry.Data = data;
             }
             else
             {
-                list.Remove(v);
+                list.Remove(snapshotEntry);
             }
             // BinauralValues is always rebuilt from the list and reassigned, because the list is a
             // copy and changes to it would otherwise be lost.
